@@ -100,7 +100,7 @@ namespace BravaDex.Updater.Tests
             port.Start();
             var address = $"http://localhost:{((IPEndPoint)port.LocalEndpoint).Port}/api/";
             port.Stop();
-            File.WriteAllText(Path.Combine(_dir, "users.txt"), "k3y alice\n");
+            Write("users.txt", "k3y alice\n");
             if (key != null)
             {
                 Write("key.txt", key);
