@@ -47,9 +47,7 @@ namespace BravaDex.Updater
                         {
                             
                             var currentWelneviaFileV4 = Directory.GetFiles(updateFilesDir, Constants.WELNEVIA_EXE_FILES_MASK);
-                            // The Length > 1 check skips the swap when only one matching file
-                            // exists in the program folder.
-                            if (currentWelneviaFileV4 != null && currentWelneviaFileV4.Length > 1)
+                            if (currentWelneviaFileV4 != null && currentWelneviaFileV4.Length > 0)
                             {
                                 foreach (string currentFile in currentWelneviaFileV4)
                                 {
@@ -79,9 +77,10 @@ namespace BravaDex.Updater
                                 clearBackupFiles();
 
 
-                                // This retries every second with no limit, so an unreachable API
-                                // keeps the service stopped.
-                                while (true)
+                                // This retries every second, ten times at most, so an unreachable
+                                // API does not keep the service stopped.
+                                var reportRetry = 10;
+                                while (reportRetry-- > 0)
                                 {
                                     if (setClientUpdated())
                                     {
@@ -209,7 +208,7 @@ namespace BravaDex.Updater
             {
                 var updateFilesDir = AppDomain.CurrentDomain.BaseDirectory;
                 var currentWelneviaFileV4 = Directory.GetFiles(updateFilesDir, Constants.WELNEVIA_EXE_FILES_MASK);
-                // Same Length > 1 guard as the swap, so a lone .bak file is not deleted.
+                // The Length > 1 guard keeps a lone .bak file from being deleted.
                 if (currentWelneviaFileV4 != null && currentWelneviaFileV4.Length > 1)
                 {
                     foreach (string currentFile in currentWelneviaFileV4)
@@ -277,7 +276,7 @@ namespace BravaDex.Updater
             do
             {
                 serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "BravaDex");
-                if (serviceController != null && serviceController.Status != ServiceControllerStatus.Stopped)
+                if (serviceController != null && serviceController.Status != ServiceControllerStatus.Stopped && serviceController.Status != ServiceControllerStatus.StopPending)
                 {
                     serviceController.Stop();
                 }
@@ -296,7 +295,7 @@ namespace BravaDex.Updater
             do
             {
                 serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "BravaDex");
-                if (serviceController != null && serviceController.Status != ServiceControllerStatus.Running)
+                if (serviceController != null && serviceController.Status != ServiceControllerStatus.Running && serviceController.Status != ServiceControllerStatus.StartPending)
                 {
                     serviceController.Start();
                 }

@@ -9,6 +9,8 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         Stopped,
+        StartPending,
+        StopPending,
         Running
     }
 

@@ -53,6 +53,40 @@ namespace BravaDex.Updater.Tests
         }
 
         [Fact]
+        public void LoneProgramFileIsSwapped()
+        {
+            File.Delete(Path.Combine(_dir, "Welnevia.dll"));
+            File.Delete(Path.Combine(_dir, "Update/Welnevia.dll"));
+
+            var api = Run("k3y");
+
+            Assert.Equal("new exe", Read("Welnevia.exe"));
+            Assert.Contains("updated alice", api);
+        }
+
+        [Fact]
+        public void ApiGoneAfterTheSwapStillEndsWithTheServiceRunning()
+        {
+            // The folder holds the helper back until the API stand-in is stopped.
+            Write("Update/WelneviaHelper.dll", "new helper");
+            var blocker = Path.Combine(_dir, "WelneviaHelper.dll");
+            Directory.CreateDirectory(blocker);
+
+            Run("k3y", api =>
+            {
+                if (Directory.Exists(blocker) && File.Exists(Path.Combine(_dir, "Welnevia.exe.bak")))
+                {
+                    api.Kill();
+                    api.WaitForExit();
+                    Directory.Delete(blocker);
+                }
+            });
+
+            Assert.Equal("new exe", Read("Welnevia.exe"));
+            Assert.Equal("new helper", Read("WelneviaHelper.dll"));
+        }
+
+        [Fact]
         public void FileThatCannotBeMovedInRestoresTheBackups()
         {
             Write("Update/WelneviaHelper.dll", "new helper");
@@ -92,9 +126,10 @@ namespace BravaDex.Updater.Tests
         /// <summary>
         /// Points the updater's .dll.config at a new API stand-in, runs the updater within a time
         /// limit, checks that the service was stopped while it worked and is running after it, and
-        /// returns what the API stand-in printed.
+        /// returns what the API stand-in printed. whileRunning is called with the API stand-in at
+        /// each poll of the updater.
         /// </summary>
-        private string Run(string key)
+        private string Run(string key, Action<Process> whileRunning = null)
         {
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
@@ -123,6 +158,7 @@ namespace BravaDex.Updater.Tests
                         Assert.Fail("The updater did not end within its time limit.");
                     }
                     sawStopped |= Read("services/BravaDex") == "Stopped";
+                    whileRunning?.Invoke(api);
                     Thread.Sleep(10);
                 }
                 Assert.True(sawStopped);
