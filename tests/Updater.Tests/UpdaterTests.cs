@@ -74,7 +74,7 @@ namespace BravaDex.Updater.Tests
 
             Run("k3y", api =>
             {
-                if (Directory.Exists(blocker) && File.Exists(Path.Combine(_dir, "Welnevia.exe.bak")))
+                if (Directory.Exists(blocker) && File.Exists(Path.Combine(_dir, "Welnevia.exe" + Constants.BACKUP_NAME_POSTFIX)))
                 {
                     api.Kill();
                     api.WaitForExit();
