@@ -27,7 +27,7 @@ namespace BravaDex.Updater
         {
             try
             {
-                waitWhileServiceStoped();
+                stopService();
 
                 if (getUserName())
                 {
@@ -46,21 +46,21 @@ namespace BravaDex.Updater
                         try
                         {
                             
-                            var currentWelneviaFileV4 = Directory.GetFiles(updateFilesDir, Constants.WELNEVIA_EXE_FILES_MASK);
-                            if (currentWelneviaFileV4 != null && currentWelneviaFileV4.Length > 0)
+                            var currentWelneviaFiles = Directory.GetFiles(updateFilesDir, Constants.WELNEVIA_EXE_FILES_MASK);
+                            if (currentWelneviaFiles != null && currentWelneviaFiles.Length > 0)
                             {
-                                foreach (string currentFile in currentWelneviaFileV4)
+                                foreach (string currentFile in currentWelneviaFiles)
                                 {
                                     string newFile = Path.Combine(updateDir, Path.GetFileName(currentFile));
-                                    string currentFileN = currentFile + Constants.BACKUP_NAME_POSTFIX;
+                                    string backupFile = currentFile + Constants.BACKUP_NAME_POSTFIX;
                                     if (File.Exists(newFile))
                                     {
                                         // An existing backup is kept, so a retried pass never
                                         // overwrites the first backup with a file that is already
                                         // new.
-                                        if (!File.Exists(currentFileN))
+                                        if (!File.Exists(backupFile))
                                         {
-                                            File.Move(currentFile, currentFileN);
+                                            File.Move(currentFile, backupFile);
                                         }
                                         File.Move(newFile, currentFile);
                                     }
@@ -207,11 +207,11 @@ namespace BravaDex.Updater
             try
             {
                 var updateFilesDir = AppDomain.CurrentDomain.BaseDirectory;
-                var currentWelneviaFileV4 = Directory.GetFiles(updateFilesDir, Constants.WELNEVIA_EXE_FILES_MASK);
+                var currentWelneviaFiles = Directory.GetFiles(updateFilesDir, Constants.WELNEVIA_EXE_FILES_MASK);
                 // The Length > 1 guard keeps a lone .bak file from being deleted.
-                if (currentWelneviaFileV4 != null && currentWelneviaFileV4.Length > 1)
+                if (currentWelneviaFiles != null && currentWelneviaFiles.Length > 1)
                 {
-                    foreach (string currentFile in currentWelneviaFileV4)
+                    foreach (string currentFile in currentWelneviaFiles)
                     {
                         if (currentFile.EndsWith(Constants.BACKUP_NAME_POSTFIX))
                         {
@@ -241,10 +241,10 @@ namespace BravaDex.Updater
         private static void restore()
         {
             var updateFilesDir = AppDomain.CurrentDomain.BaseDirectory;
-            var currentWelneviaFileV4 = Directory.GetFiles(updateFilesDir, Constants.WELNEVIA_EXE_FILES_MASK);
-            if (currentWelneviaFileV4 != null && currentWelneviaFileV4.Length > 0)
+            var currentWelneviaFiles = Directory.GetFiles(updateFilesDir, Constants.WELNEVIA_EXE_FILES_MASK);
+            if (currentWelneviaFiles != null && currentWelneviaFiles.Length > 0)
             {
-                foreach (string currentFile in currentWelneviaFileV4)
+                foreach (string currentFile in currentWelneviaFiles)
                 {
                     if (currentFile.EndsWith(Constants.BACKUP_NAME_POSTFIX))
                     {
@@ -270,7 +270,7 @@ namespace BravaDex.Updater
         /// Stops the service and polls every 100 ms until it reports Stopped; a missing service
         /// makes this loop forever.
         /// </summary>
-        private static void waitWhileServiceStoped()
+        private static void stopService()
         {
             ServiceController serviceController;
             do
