@@ -13,8 +13,7 @@ namespace BravaDex.Common
         /// </summary>
         public const string WELNEVIA_EXE_FILES_MASK = "Welnevia*.*";
         /// <summary>
-        /// The updater code uses the literal "BravaDex" rather than this constant; the two must
-        /// stay equal.
+        /// Name of the Windows service that the updater stops and starts again.
         /// </summary>
         public const string SERVICE_NAME = "BravaDex";
     }

@@ -275,13 +275,13 @@ namespace BravaDex.Updater
             ServiceController serviceController;
             do
             {
-                serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "BravaDex");
+                serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Constants.SERVICE_NAME);
                 if (serviceController != null && serviceController.Status != ServiceControllerStatus.Stopped && serviceController.Status != ServiceControllerStatus.StopPending)
                 {
                     serviceController.Stop();
                 }
                 Thread.Sleep(100);
-                serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "BravaDex");
+                serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Constants.SERVICE_NAME);
             }
             while (serviceController == null || serviceController.Status != ServiceControllerStatus.Stopped);
         }
@@ -294,13 +294,13 @@ namespace BravaDex.Updater
             ServiceController serviceController;
             do
             {
-                serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "BravaDex");
+                serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Constants.SERVICE_NAME);
                 if (serviceController != null && serviceController.Status != ServiceControllerStatus.Running && serviceController.Status != ServiceControllerStatus.StartPending)
                 {
                     serviceController.Start();
                 }
                 Thread.Sleep(100);
-                serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "BravaDex");
+                serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Constants.SERVICE_NAME);
             }
             while (serviceController == null || serviceController.Status != ServiceControllerStatus.Running);
         }
