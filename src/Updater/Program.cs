@@ -110,7 +110,7 @@ namespace BravaDex.Updater
                         {
                             // Pre-decrement: the eleventh exception makes retry negative and
                             // triggers the rollback.
-                            if ((--retry < 0))
+                            if (--retry < 0)
                             {
                                 restore();
                                 break;
